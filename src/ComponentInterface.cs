@@ -138,7 +138,7 @@ namespace Qualevex.Utilities
             _property_max_wait_millis_ptr = _offset;
             _offset += 4;
 
-            _qsize = 0;
+            _qsize = MAXSTRLEN;
         }
 
         /// <summary>
@@ -165,7 +165,7 @@ namespace Qualevex.Utilities
             _property_max_wait_millis_ptr = _offset;
             _offset += 4;
 
-            _qsize = 0;
+            _qsize = MAXSTRLEN;
             _ifname = name;
         }
 

@@ -98,7 +98,7 @@ namespace Qualevex.Utilities
         /// </summary>
         public Error_code reload()
         {
-            throw new Exception("reload not implemented");
+            return load(GetConfigFilePath());
         }
 
         /// <summary>
@@ -124,12 +124,14 @@ namespace Qualevex.Utilities
                 Parse(sr, _configValues);
             }
 
-            // Only the directory part of path is kept here, while the whole path becomes the file
-            // name that save writes to.
-            _base_dir_path = System.IO.Path.GetDirectoryName(path);
+            // path is split into its base directory, configuration name and file name, which
+            // save, reload and DeleteConfiguration join again.
+            string config_dir_path = System.IO.Path.GetDirectoryName(path);
+            _base_dir_path = config_dir_path == "" ? "" : System.IO.Path.GetDirectoryName(config_dir_path);
+            _last_config_name = System.IO.Path.GetFileName(config_dir_path);
 
             _config_values_changed = false;
-            _config_file_name = path;
+            _config_file_name = System.IO.Path.GetFileName(path);
 
             return Error_code.OK;
         }
@@ -142,7 +144,8 @@ namespace Qualevex.Utilities
         {
             // save only rewrites a file that already exists and never creates one; save_as handles
             // a new location.
-            if (!System.IO.File.Exists(_config_file_name))
+            string path = GetConfigFilePath();
+            if (!System.IO.File.Exists(path))
                 return Error_code.NOEXIST;  // no base directory
 
             // Open the stream and write it out
@@ -152,7 +155,7 @@ namespace Qualevex.Utilities
 
                 // Opening truncates the existing file. Values are then written one per line, each
                 // as its string form.
-                sw = new StreamWriter(_config_file_name);
+                sw = new StreamWriter(path);
 
             }
             catch
@@ -235,18 +238,18 @@ namespace Qualevex.Utilities
         /// </summary>
         public bool DeleteConfiguration(string config_name)
         {
-            string config_dir_path = GetConfigDirPath(config_name);
-
-            // An empty path means the name contains characters not valid in a path.
-            if (config_dir_path == "")
-            {
-                return false;
-            }
-
-            string path = config_dir_path + '/' +_config_file_name;
-
             try
             {
+                string config_dir_path = GetConfigDirPath(config_name);
+
+                // An empty path means the name contains characters not valid in a path.
+                if (config_dir_path == "")
+                {
+                    return false;
+                }
+
+                string path = config_dir_path + '/' +_config_file_name;
+
                 System.IO.File.Delete(path);
                 return true;
             }
@@ -419,7 +422,7 @@ namespace Qualevex.Utilities
         /// </summary>
         /// <param name="name"> key/name of configuration value</param>
         /// <param name="value">value return variable</param>
-        public bool GetConfigVal(string name, IList<ConfigValue> value)
+        public bool GetConfigVal(string name, out IList<ConfigValue> value)
         {
             ConfigValue val = FindConfigVal(name);
 
@@ -940,8 +943,16 @@ namespace Qualevex.Utilities
             	return _base_dir_path.Substring(0,_base_dir_path.Length);
             }
             else {
-	            return _base_dir_path + config_name_to_use;
+	            return System.IO.Path.Combine(_base_dir_path, config_name_to_use);
             }
+        }
+
+        /// <summary>
+        /// The loaded file's path, base_dir/config_name/config_file_name, or "" before a load.
+        /// </summary>
+        private String GetConfigFilePath()
+        {
+            return _config_file_name == null ? "" : System.IO.Path.Combine(GetConfigDirPath(""), _config_file_name);
         }
 
         /// <summary>

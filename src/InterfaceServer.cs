@@ -16,9 +16,9 @@ namespace Qualevex.Utilities {
 
         public InterfaceServer(string name)
             : base(name) {
-            // The name makes the semaphore shared by every process using it. It starts at zero, so
-            // Created is true only if some holder has already released it.
-            _unique = new Semaphore(0, 1, name + "unique");
+            // The name makes the semaphore shared by every process using it. It starts at one, so
+            // only the first server on a name takes it and sees Created true.
+            _unique = new Semaphore(1, 1, name + "unique");
             _created = _unique.WaitOne(0, false);
         }
 

@@ -68,6 +68,7 @@ namespace Qualevex.Utilities {
         }
 
         public void SaveTodaysLog() {
+            WriteOp(_logs.Tables[_tableID]);
         }
 
         #region msg log stuff
@@ -91,7 +92,7 @@ namespace Qualevex.Utilities {
             int toRemove = tableLength - max;
 
             if (toRemove > 0) {
-                DataRow firstRemove = _logs.Tables[_tableID].Rows[toRemove];
+                DataRow firstRemove = _logs.Tables[_tableID].Rows[toRemove - 1];
                 DataRow[] rows = _logs.Tables[_tableID].Select("line <= " + firstRemove["line"].ToString());
 
                 foreach (DataRow row in rows) {
@@ -178,11 +179,11 @@ namespace Qualevex.Utilities {
                 // culture. Otherwise the fallback row is used.
                 row[1] = m.Value; //set the time
 
-                // Greedy, so it spans from the first '<' to the last '>' in the message.
-                regex = "<.*>"; //expecting the source to be in angle brackets after the time
-                Match source = Regex.Match(msg, regex);
+                // The first '<' after the time up to the next '>'.
+                regex = "<[^>]*>"; //expecting the source to be in angle brackets after the time
+                Match source = new Regex(regex).Match(msg, m.Index + m.Length);
 
-                if (!m.Success) {
+                if (!source.Success) {
                     throw new Exception();
                 }
 
@@ -287,8 +288,8 @@ namespace Qualevex.Utilities {
 
         private void WriteToFile(DataTable dt) {
             string filename = dt.TableName + ".bin";
-            if (!System.IO.Directory.Exists(System.IO.Path.GetDirectoryName(_logFolder))) {
-                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(_logFolder));
+            if (!System.IO.Directory.Exists(_logFolder)) {
+                System.IO.Directory.CreateDirectory(_logFolder);
             }
             string path = _logFolder + "/" + filename;
             try {

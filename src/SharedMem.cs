@@ -229,7 +229,7 @@ namespace Qualevex.Utilities
             // The Unsafe methods take no lock and check no bounds. pos is a byte offset from the
             // start, and pos plus the byte count must not exceed Size. Callers hold _memory_mutex
             // when a value must not be seen half written.
-            Marshal.Copy(new IntPtr(((IntPtr)_sharedmemory).ToInt32() + pos), data, 0, num);
+            Marshal.Copy(new IntPtr(((IntPtr)_sharedmemory).ToInt64() + pos), data, 0, num);
         }
 
         /// <summary>
@@ -237,7 +237,7 @@ namespace Qualevex.Utilities
         /// </summary>
         public void UnsafeRead(int pos, byte[] data, int dataOffset, int num)
         {
-            Marshal.Copy(new IntPtr(((IntPtr)_sharedmemory).ToInt32() + pos), data, dataOffset, num);
+            Marshal.Copy(new IntPtr(((IntPtr)_sharedmemory).ToInt64() + pos), data, dataOffset, num);
         }
 
         /// <summary>
@@ -275,7 +275,7 @@ namespace Qualevex.Utilities
             _memory_mutex.WaitOne();
             try
             {
-                Marshal.Copy(data, 0, new IntPtr(((IntPtr)_sharedmemory).ToInt32() + pos), num);
+                Marshal.Copy(data, 0, new IntPtr(((IntPtr)_sharedmemory).ToInt64() + pos), num);
             }
             finally
             {
@@ -293,7 +293,7 @@ namespace Qualevex.Utilities
 
             try
             {
-                Marshal.Copy(data, dataOffset, new IntPtr(((IntPtr)_sharedmemory).ToInt32() + pos), num);
+                Marshal.Copy(data, dataOffset, new IntPtr(((IntPtr)_sharedmemory).ToInt64() + pos), num);
             }
             finally
             {
@@ -306,7 +306,7 @@ namespace Qualevex.Utilities
         /// </summary>
         public byte UnsafeReadByte(int pos)
         {
-            byte data = Marshal.ReadByte(new System.IntPtr( ((System.IntPtr)_sharedmemory).ToInt32() + pos));     
+            byte data = Marshal.ReadByte(new System.IntPtr( ((System.IntPtr)_sharedmemory).ToInt64() + pos));     
             return data;
         }
 
@@ -316,7 +316,7 @@ namespace Qualevex.Utilities
         /// </summary>
         public ushort UnsafeReadUShort(int pos)
         {
-            ushort data = (ushort)Marshal.ReadInt16(new System.IntPtr(((System.IntPtr)_sharedmemory).ToInt32() + pos));
+            ushort data = (ushort)Marshal.ReadInt16(new System.IntPtr(((System.IntPtr)_sharedmemory).ToInt64() + pos));
             return data;
         }
 
@@ -326,7 +326,7 @@ namespace Qualevex.Utilities
         /// </summary>
         public short UnsafeReadShort(int pos)
         {
-            short data = Marshal.ReadInt16(new System.IntPtr(((System.IntPtr)_sharedmemory).ToInt32() + pos));
+            short data = Marshal.ReadInt16(new System.IntPtr(((System.IntPtr)_sharedmemory).ToInt64() + pos));
             return data;
         }
 
@@ -336,7 +336,7 @@ namespace Qualevex.Utilities
         /// </summary>
         public uint UnsafeReadUInt(int pos)
         {
-            uint data = (uint)Marshal.ReadInt32(new System.IntPtr(((System.IntPtr)_sharedmemory).ToInt32() + pos));
+            uint data = (uint)Marshal.ReadInt32(new System.IntPtr(((System.IntPtr)_sharedmemory).ToInt64() + pos));
             return data;
         }
 
@@ -346,7 +346,7 @@ namespace Qualevex.Utilities
         /// </summary>
         public int UnsafeReadInt(int pos)
         {
-            int data = Marshal.ReadInt32(new System.IntPtr(((System.IntPtr)_sharedmemory).ToInt32() + pos));
+            int data = Marshal.ReadInt32(new System.IntPtr(((System.IntPtr)_sharedmemory).ToInt64() + pos));
             return data;
         }
 
@@ -356,7 +356,7 @@ namespace Qualevex.Utilities
         /// </summary>
         public ulong UnsafeReadULong(int pos)
         {
-            ulong data = (ulong)Marshal.ReadInt64(new System.IntPtr(((System.IntPtr)_sharedmemory).ToInt32() + pos));
+            ulong data = (ulong)Marshal.ReadInt64(new System.IntPtr(((System.IntPtr)_sharedmemory).ToInt64() + pos));
             return data;
         }
 
@@ -366,7 +366,7 @@ namespace Qualevex.Utilities
         /// </summary>
         public long UnsafeReadLong(int pos)
         {
-            long data = Marshal.ReadInt64(new System.IntPtr(((System.IntPtr)_sharedmemory).ToInt32() + pos));
+            long data = Marshal.ReadInt64(new System.IntPtr(((System.IntPtr)_sharedmemory).ToInt64() + pos));
             return data;
         }
 
@@ -377,7 +377,7 @@ namespace Qualevex.Utilities
         public float UnsafeReadFloat(int pos)
         {
             byte[] data = new byte[4];
-            System.Runtime.InteropServices.Marshal.Copy(new System.IntPtr(((System.IntPtr)_sharedmemory).ToInt32() + pos),data,0,data.Length);
+            System.Runtime.InteropServices.Marshal.Copy(new System.IntPtr(((System.IntPtr)_sharedmemory).ToInt64() + pos),data,0,data.Length);
             // BitConverter uses this machine's byte order, which matches UnsafeWrite(float).
             return BitConverter.ToSingle(data,0);
         }
@@ -389,7 +389,7 @@ namespace Qualevex.Utilities
         public double UnsafeReadDouble(int pos)
         {
             byte[] data = new byte[8];
-            System.Runtime.InteropServices.Marshal.Copy(new System.IntPtr(((System.IntPtr)_sharedmemory).ToInt32() + pos), data, 0, data.Length);
+            System.Runtime.InteropServices.Marshal.Copy(new System.IntPtr(((System.IntPtr)_sharedmemory).ToInt64() + pos), data, 0, data.Length);
             return BitConverter.ToDouble(data, 0);
         }
 
@@ -443,7 +443,7 @@ namespace Qualevex.Utilities
         /// </summary>
         public void UnsafeWrite(int pos, byte[] data, int num)
         {
-            Marshal.Copy(data, 0, new IntPtr(((IntPtr)_sharedmemory).ToInt32() + pos), num);
+            Marshal.Copy(data, 0, new IntPtr(((IntPtr)_sharedmemory).ToInt64() + pos), num);
         }
 
 
@@ -518,7 +518,7 @@ namespace Qualevex.Utilities
         /// </summary>
         public void UnsafeWrite(int pos, float v)
         {
-            System.Runtime.InteropServices.Marshal.Copy(BitConverter.GetBytes(v), 0, new IntPtr(((IntPtr)_sharedmemory).ToInt32() + pos), 4);
+            System.Runtime.InteropServices.Marshal.Copy(BitConverter.GetBytes(v), 0, new IntPtr(((IntPtr)_sharedmemory).ToInt64() + pos), 4);
         }
 
         /// <summary>
@@ -527,7 +527,7 @@ namespace Qualevex.Utilities
         /// </summary>
         public void UnsafeWrite(int pos, double v)
         {
-            System.Runtime.InteropServices.Marshal.Copy(BitConverter.GetBytes(v), 0, new IntPtr(((IntPtr)_sharedmemory).ToInt32() + pos), 8);
+            System.Runtime.InteropServices.Marshal.Copy(BitConverter.GetBytes(v), 0, new IntPtr(((IntPtr)_sharedmemory).ToInt64() + pos), 8);
         }
 
         /// <summary>
@@ -557,7 +557,7 @@ namespace Qualevex.Utilities
             }
             data[i] = 0;
                 
-            System.Runtime.InteropServices.Marshal.Copy(data,0, new IntPtr(((IntPtr)_sharedmemory).ToInt32() + pos), data.Length);
+            System.Runtime.InteropServices.Marshal.Copy(data,0, new IntPtr(((IntPtr)_sharedmemory).ToInt64() + pos), data.Length);
         }
         /// <summary>
         /// Return size of shared memory buffer.

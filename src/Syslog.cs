@@ -49,10 +49,10 @@ namespace Qualevex.Utilities {
 
         public Syslog CreateNewLog(string filename, bool append_logfile) {
             lock (this) {
+                CloseLogFile();
                 // Resetting the counter here makes numbering restart at 1 in the new file.
                 _msgnum = 0;
                 _logfilename = filename;
-                CloseLogFile();
 
                 if (!Directory.Exists(LogFileDirPath)) {
                     Directory.CreateDirectory(LogFileDirPath);
@@ -157,8 +157,8 @@ namespace Qualevex.Utilities {
                 bool bError = false;
 
                 if (move_file) {
-                    if (!File.Exists(LogFileDirPath)) {
-                        Directory.CreateDirectory(LogFileDirPath);
+                    if (!Directory.Exists(strFilePath)) {
+                        Directory.CreateDirectory(strFilePath);
                     }
                     try {
                         File.Move(strSourceFile, strMovedFilePath);

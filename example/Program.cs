@@ -1,0 +1,62 @@
+using System;
+using System.IO;
+using Qualevex.Utilities;
+
+// A component's server and a client on one interface name: the client queues commands, the
+// server serves them one per start signal and logs each to a Syslog file.
+class LoggingServer : InterfaceServer {
+    public readonly Syslog Log;
+    public int Served;
+
+    public LoggingServer(string name, Syslog log) : base(name) { Log = log; }
+
+    protected override void process_command_ifs(byte[] cmd) {
+        string text = BitRoutines.GetString(cmd, 2, cmd.Length - 2);
+        Console.WriteLine("served: " + text);
+        Log.Write("command: " + text);
+        Served++;
+    }
+}
+
+class CommandClient : InterfaceClient {
+    public CommandClient(string name) : base(name) { }
+
+    // A message is its length (two bytes, low first, counting themselves), then the text and a zero.
+    public bool Send(string text) {
+        byte[] msg = new byte[text.Length + 3];
+        BitRoutines.Copy(msg, 0, (short)msg.Length);
+        BitRoutines.Copy(msg, 2, text);
+        if (!_cmdQ.Push(msg))
+            return false;
+        _action_start_signal.Release();
+        return true;
+    }
+}
+
+static class Program {
+    static int Main(string[] args) {
+        string[] commands = args.Length > 0 ? args : new[] { "start pump", "set speed 40", "stop pump" };
+        string logPath = Path.Combine(Path.GetTempPath(), "example-logs", "interface.log");
+        Syslog log = new Syslog(logPath);
+        LoggingServer server = new LoggingServer("ExampleIF", log);
+        CommandClient client = new CommandClient("ExampleIF");
+        if (!server.initialize() || !client.initialize()) {
+            Console.WriteLine("the interface could not be initialized");
+            return 1;
+        }
+        Console.WriteLine("server created: " + server.Created);
+
+        client.MaxWaitMillis = 500;
+        Console.WriteLine("MaxWaitMillis seen by the server: " + server.MaxWaitMillis);
+
+        foreach (string command in commands)
+            Console.WriteLine((client.Send(command) ? "queued: " : "queue full: ") + command);
+        while (server.Served < commands.Length)
+            server.service_interface();
+
+        log.CloseLogFile();
+        Console.WriteLine("log " + logPath + ":");
+        Console.Write(File.ReadAllText(logPath));
+        return 0;
+    }
+}
