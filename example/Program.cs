@@ -49,9 +49,19 @@ static class Program {
         client.MaxWaitMillis = 500;
         Console.WriteLine("MaxWaitMillis seen by the server: " + server.MaxWaitMillis);
 
-        foreach (string command in commands)
-            Console.WriteLine((client.Send(command) ? "queued: " : "queue full: ") + command);
-        while (server.Served < commands.Length)
+        // The start signal counts at most 100 pending commands (ComponentInterface.initialize); when it
+        // or the queue is full, the queued commands are served before queuing goes on.
+        const int MaxPending = 100;
+        int queued = 0;
+        foreach (string command in commands) {
+            bool sent;
+            while (!(sent = queued - server.Served < MaxPending && client.Send(command)) && server.Served < queued)
+                server.service_interface();
+            if (sent)
+                queued++;
+            Console.WriteLine((sent ? "queued: " : "queue full: ") + command);
+        }
+        while (server.Served < queued)
             server.service_interface();
 
         log.CloseLogFile();
