@@ -6,7 +6,7 @@ RUN := LD_PRELOAD=$(STUB)
 .PHONY: test example
 
 $(STUB): stubs/kernel32.c
-	cc -shared -fPIC -O2 -o $@ $< -lrt
+	cc -shared -fPIC -O2 -o $@ $< -lrt -lpthread
 
 test: $(STUB)
 	$(RUN) dotnet test tests

@@ -14,11 +14,12 @@ namespace Qualevex.Utilities {
 
         public BTThread(string name, ThreadPriority priority) {
             _state = THREADSTATES.STOPPED;
-            // This Thread only holds the name. Start always builds a fresh Thread, because a
-            // Thread cannot be started twice.
+            // This Thread only holds the name and priority. Start always builds a fresh Thread,
+            // because a Thread cannot be started twice.
             _threadHandle = new Thread(ThreadStartMain);
             _threadHandle.SetApartmentState(ApartmentState.MTA);
             _threadHandle.Name = name;
+            _threadHandle.Priority = priority;
         }
 
         public BTThread(string name) : this(name, ThreadPriority.Normal) { }
@@ -50,10 +51,11 @@ namespace Qualevex.Utilities {
                     try {
                         _QUITFLAGGED = false;
                         lock (this) {
-                            // A new Thread per start lets a stopped wrapper run again; the name is
-                            // carried over.
+                            // A new Thread per start lets a stopped wrapper run again; the name and
+                            // priority are carried over.
                             Thread tmp = new Thread(ThreadStartMain);
                             tmp.Name = _threadHandle.Name;
+                            tmp.Priority = _threadHandle.Priority;
                             _threadHandle = tmp;
                             _threadHandle.Start();
                             // Set while this lock is held, so a ThreadMain that returns at once

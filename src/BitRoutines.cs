@@ -14,10 +14,7 @@ namespace Qualevex.Utilities
         #region Setter methods
         public static void Copy(byte[] bytes, int offset, byte value)
         {
-            // The byte is widened to Int16, so two bytes are written: the value at offset and a
-            // zero at offset + 1.
-            byte[] tmp = BitConverter.GetBytes((Int16)(value));
-            tmp.CopyTo(bytes, offset);
+            bytes[offset] = value;
         }
 
         public static void Copy(byte[] bytes, int offset, Int16 value)

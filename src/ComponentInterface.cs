@@ -339,20 +339,23 @@ namespace Qualevex.Utilities
     		    }
                 catch
                 {
-        			// Any exception ends up here. The objects created so far are dropped, and
-        			// initialize returns false instead of throwing.
+        			// Any exception ends up here. The objects created so far are closed and
+        			// dropped, and initialize returns false instead of throwing.
         			if (_action_mutex != null)
                     {
+                        _action_mutex.Close();
                         _action_mutex = null;
                     }
 
         			if (_action_done_signal != null)
                     {
+                        _action_done_signal.Close();
                         _action_done_signal = null;
                     }
 
 	        		if (_action_start_signal != null)
                     {
+                        _action_start_signal.Close();
                         _action_start_signal = null;
                     }
 

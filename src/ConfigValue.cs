@@ -44,7 +44,7 @@ namespace Qualevex.Utilities {
         protected string _name;
         protected object _value;
 
-        private static Regex _idRegex = new Regex("^[a-zA-Z_][a-zA-Z0-9_]*", RegexOptions.Compiled);
+        private static Regex _idRegex = new Regex("^[a-zA-Z_][a-zA-Z0-9_]*$", RegexOptions.Compiled);
 
         /// <summary>
         ///Constructs a ConfigValue from an assignment statement::
@@ -79,7 +79,7 @@ namespace Qualevex.Utilities {
                 }
             }
 
-            if (val.StartsWith("\"") && val.EndsWith("\"")) {
+            if (val.Length >= 2 && val.StartsWith("\"") && val.EndsWith("\"")) {
                 // Only the outer quotes are removed and no escapes are processed, so "a\tb" keeps
                 // the backslash and t as two characters.
                 return new ConfigValue(name, val.Substring(1, val.Length - 2));
@@ -87,10 +87,28 @@ namespace Qualevex.Utilities {
             else if (val.StartsWith("[") && val.EndsWith("]")) {
                 // Each element is parsed as its own assignment under the parent's name, so every
                 // element carries that name. A bad element throws instead of returning null. An
-                // empty list [] yields one empty entry, which fails and throws.
+                // empty list [] yields one empty entry, which fails and throws. Elements are split
+                // only at commas outside quotes and nested brackets.
                 IList<ConfigValue> conVals = new List<ConfigValue>();
                 string arr = val.Substring(1, val.Length - 2);
-                string[] entries = arr.Split(',');
+                List<string> entries = new List<string>();
+                int depth = 0, start = 0;
+                bool quoted = false;
+                for (int i = 0; i <= arr.Length; i++) {
+                    if (i == arr.Length || (arr[i] == ',' && depth == 0 && !quoted)) {
+                        entries.Add(arr.Substring(start, i - start));
+                        start = i + 1;
+                    }
+                    else if (arr[i] == '"') {
+                        quoted = !quoted;
+                    }
+                    else if (!quoted && arr[i] == '[') {
+                        depth++;
+                    }
+                    else if (!quoted && arr[i] == ']') {
+                        depth--;
+                    }
+                }
                 foreach (string entry in entries) {
                     ConfigValue cv = NewFromAssignment(name + " = " + entry + ";");
                     if (cv == null) {
@@ -205,7 +223,7 @@ namespace Qualevex.Utilities {
                     // A whole double gets a separator and a 0 appended, so 2.0 prints as 2.0
                     // rather than 2 and parses back as a double. Exponent forms such as 1E+20 are
                     // left as they are.
-                    System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.CurrentUICulture;
+                    System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.CurrentCulture;
                     string s = _value.ToString();
                     if (!(s.Contains(culture.NumberFormat.NumberDecimalSeparator)
                             || s.Contains("e") || s.Contains("E"))) {

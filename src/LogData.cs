@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Data;
+using System.Globalization;
 using System.Runtime.Serialization;
 using System.Text.RegularExpressions;
 using System.Xml;
@@ -50,7 +51,9 @@ namespace Qualevex.Utilities {
             // looks the table up by _tableID, so the two must match.
             if (System.IO.File.Exists(logPath))
                 LoadFile(logPath);
-            else {
+            // A missing file, or one that could not be loaded under this name, starts an empty
+            // table.
+            if (!_logs.Tables.Contains(_tableID)) {
                 DataTable table = CreateTable(_tableID);
                 _logs.Tables.Add(table);
                 _indexes[table.TableName] = 0;
@@ -175,8 +178,8 @@ namespace Qualevex.Utilities {
                     throw new Exception();
                 }
 
-                // The time column is typed DateTime, so the matched text must parse in the current
-                // culture. Otherwise the fallback row is used.
+                // The time column is typed DateTime, so the matched text must parse month first in
+                // the table's invariant culture. Otherwise the fallback row is used.
                 row[1] = m.Value; //set the time
 
                 // The first '<' after the time up to the next '>'.
@@ -205,7 +208,7 @@ namespace Qualevex.Utilities {
                 row[0] = line; //keep the line number set
                 // The fallback keeps the current time and flags the row as an error; its source is
                 // left unset.
-                row[1] = System.DateTime.Now.ToString(TimeFormat); //give it the current date
+                row[1] = System.DateTime.Now.ToString(TimeFormat, CultureInfo.InvariantCulture); //give it the current date
                 row[3] = true; //it's an error
                 row[4] = "MALFORMED LOG MSG : " + msg; //static msg noting it's malformed
             }
@@ -241,7 +244,7 @@ namespace Qualevex.Utilities {
             public LogMsg(SerializationInfo info, StreamingContext ctxt) {
                 _line = (int)info.GetValue("line", typeof(int));
                 string strDate = (string)info.GetValue("date", typeof(string));
-                _time = DateTime.Parse(strDate);
+                _time = DateTime.ParseExact(strDate, TimeFormat, CultureInfo.InvariantCulture);
                 _msg = (string)info.GetValue("msg", typeof(string));
                 _error = (bool)info.GetValue("error", typeof(bool));
                 _component = (string)info.GetValue("component", typeof(string));
@@ -261,7 +264,7 @@ namespace Qualevex.Utilities {
                 info.AddValue("msg", _msg);
                 info.AddValue("component", _component);
                 info.AddValue("error", _error);
-                info.AddValue("date", _time.ToString(TimeFormat));
+                info.AddValue("date", _time.ToString(TimeFormat, CultureInfo.InvariantCulture));
             }
         }
 
@@ -275,15 +278,16 @@ namespace Qualevex.Utilities {
             if (!System.IO.Directory.Exists(System.IO.Path.GetDirectoryName(path))) {
                 System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
             }
+            System.IO.Stream output = System.IO.File.Open(path, System.IO.FileMode.Create);
             try {
-                System.IO.Stream output = System.IO.File.Open(path, System.IO.FileMode.Create);
-                // The table is looked up by the file name without its extension; write errors are
-                // swallowed.
+                // The table is looked up by the file name without its extension; write errors
+                // reach the caller once the file is closed.
                 DataTable table = _logs.Tables[filenameWithoutExt];
                 table.WriteXml(output, XmlWriteMode.WriteSchema);
+            }
+            finally {
                 output.Close();
             }
-            catch { }
         }
 
         private void WriteToFile(DataTable dt) {
@@ -292,12 +296,13 @@ namespace Qualevex.Utilities {
                 System.IO.Directory.CreateDirectory(_logFolder);
             }
             string path = _logFolder + "/" + filename;
+            System.IO.Stream output = System.IO.File.Open(path, System.IO.FileMode.Create);
             try {
-                System.IO.Stream output = System.IO.File.Open(path, System.IO.FileMode.Create);
                 dt.WriteXml(output, XmlWriteMode.WriteSchema);
+            }
+            finally {
                 output.Close();
             }
-            catch { }
         }
 
         private void LoadFile(string path) {
@@ -307,6 +312,8 @@ namespace Qualevex.Utilities {
                 // With DTDs prohibited and no resolver, the file cannot pull in external entities.
                 settings.DtdProcessing = DtdProcessing.Prohibit;
                 settings.XmlResolver = null;
+                // The reader closes the file, also when reading fails.
+                settings.CloseInput = true;
                 DataTable table = new DataTable();
                 using (XmlReader reader = XmlReader.Create(input, settings)) {
                     table.ReadXml(reader);
@@ -327,6 +334,8 @@ namespace Qualevex.Utilities {
         private DataTable CreateTable(string name) {
             DataTable table = new DataTable();
             table.TableName = name;
+            // Times are read month first, as Syslog writes them, whatever the current culture.
+            table.Locale = CultureInfo.InvariantCulture;
             DataColumnCollection cols = table.Columns;
 
             cols.AddRange(new DataColumn[]{new DataColumn(), new DataColumn(),

@@ -174,7 +174,8 @@ namespace Qualevex.Utilities
                 if (_memhandle == new System.IntPtr(0))
                 {
                     int errorcode = GetLastError();
-                    // When creation fails, _created stays false and _sharedmemory stays zero.
+                    // When creation fails, _created stays false and _sharedmemory stays zero, so
+                    // the check below throws.
                     _created = false;
                 }
             }
@@ -183,6 +184,14 @@ namespace Qualevex.Utilities
             {
                 // map it into our memory
                 _sharedmemory = SharedMem.MapViewOfFile(_memhandle, ro ? FileRights.Read : FileRights.Write , 0, 0, 0);
+            }
+
+            if (_sharedmemory == new System.IntPtr(0))
+            {
+                // Creating or mapping failed: what was opened is released and the error thrown.
+                int errorcode = GetLastError();
+                Dispose();
+                throw new System.ComponentModel.Win32Exception(errorcode, "Could not map shared memory " + _name);
             }
             _readonly = ro;
             // The size comes from the argument, not from the existing mapping, so every process
@@ -588,10 +597,13 @@ namespace Qualevex.Utilities
         public void Dispose()
         {
             // _memory_mutex doubles as the disposed flag, so a second call does nothing. After
-            // this the locking Read and Write methods cannot be used.
+            // this no Read or Write method can be used.
             if (_memory_mutex != null)
             {
+                _memory_mutex.Close();
                 _memory_mutex = null;
+                UnmapViewOfFile(_sharedmemory);
+                _sharedmemory = new System.IntPtr(0);
                 CloseHandle(_memhandle);
                 _memhandle = new System.IntPtr(0);
             }

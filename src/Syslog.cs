@@ -54,7 +54,7 @@ namespace Qualevex.Utilities {
                 _msgnum = 0;
                 _logfilename = filename;
 
-                if (!Directory.Exists(LogFileDirPath)) {
+                if (LogFileDirPath != "" && !Directory.Exists(LogFileDirPath)) {
                     Directory.CreateDirectory(LogFileDirPath);
                 }
 
@@ -137,7 +137,8 @@ namespace Qualevex.Utilities {
 
         /// <summary>
         /// Closes the current log, optionally moves it into strFilePath, then reopens the file at
-        /// the new path in append mode. Later entries continue in the moved file.
+        /// the new path in append mode. Later entries continue in the moved file, or in the
+        /// original one when the move fails.
         /// </summary>
         public Syslog CreateNewLogFile(string strFilePath, bool move_file) {
             lock (this) {
@@ -169,7 +170,7 @@ namespace Qualevex.Utilities {
                 }
 
                 //create a new log file in the local working directory
-                Syslog pNewLogFIle = CreateNewLog(strMovedFilePath, true);
+                Syslog pNewLogFIle = CreateNewLog(bError ? strSourceFile : strMovedFilePath, true);
 
                 if (bError) {
                     // A failed move is recorded in the reopened log as the text True.

@@ -1,5 +1,5 @@
 /*
- * Stand-in for the five kernel32.dll file-mapping functions that SharedMem calls, for Mono on
+ * Stand-in for the six kernel32.dll file-mapping functions that SharedMem calls, for Mono on
  * Linux, where kernel32.dll resolves to the process's own symbols: preload the built
  * libkernel32.so with LD_PRELOAD. Named mappings are POSIX shared memory objects, so processes
  * that use one name share its bytes. Each handle holds a shared flock on its descriptor; whoever
@@ -8,6 +8,7 @@
  */
 #include <errno.h>
 #include <fcntl.h>
+#include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -20,6 +21,7 @@
 #define ERROR_FILE_NOT_FOUND 2
 #define ERROR_INVALID_HANDLE 6
 #define ERROR_INVALID_PARAMETER 87
+#define ERROR_INVALID_ADDRESS 487
 #define FILE_MAP_WRITE 2
 
 typedef struct {
@@ -27,7 +29,16 @@ typedef struct {
     char name[256];
 } handle_t;
 
+/* A mapped view, so UnmapViewOfFile knows its length. */
+typedef struct view {
+    void *addr;
+    size_t len;
+    struct view *next;
+} view_t;
+
 static __thread int last_error;
+static view_t *views;
+static pthread_mutex_t views_lock = PTHREAD_MUTEX_INITIALIZER;
 
 /* The object's name: a slash, then the mapping's name with path separators replaced. */
 static void object_name(const char *name, char *out) {
@@ -94,8 +105,34 @@ void *MapViewOfFile(handle_t *h, uint32_t access, uint32_t offset_high, uint32_t
     void *view = mmap(NULL, st.st_size, prot, MAP_SHARED, h->fd, 0);
     if (view == MAP_FAILED)
         return fail(errno);
+    view_t *v = malloc(sizeof(view_t));
+    v->addr = view;
+    v->len = st.st_size;
+    pthread_mutex_lock(&views_lock);
+    v->next = views;
+    views = v;
+    pthread_mutex_unlock(&views_lock);
     last_error = 0;
     return view;
+}
+
+int UnmapViewOfFile(void *addr) {
+    pthread_mutex_lock(&views_lock);
+    view_t **p = &views;
+    while (*p != NULL && (*p)->addr != addr)
+        p = &(*p)->next;
+    view_t *v = *p;
+    if (v != NULL)
+        *p = v->next;
+    pthread_mutex_unlock(&views_lock);
+    if (v == NULL) {
+        fail(ERROR_INVALID_ADDRESS);
+        return 0;
+    }
+    munmap(v->addr, v->len);
+    free(v);
+    last_error = 0;
+    return 1;
 }
 
 int CloseHandle(handle_t *h) {

@@ -4,6 +4,7 @@ using System.IO;
 using Qualevex.Utilities;
 using Xunit;
 
+[Collection("current directory")]
 public class ConfigurationFileTests {
     // A base folder B holding B/default/app.cfg; returns the file's path.
     static string NewConfig(out string baseDir) {

@@ -1,7 +1,9 @@
 using System;
 using System.Data;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
 using Qualevex.Utilities;
 using Xunit;
@@ -73,8 +75,39 @@ public class LogDataTests {
         LogData again = new LogData(folder + "/today.bin");
         Assert.Equal(log.GetLogMsg("", 1), again.GetLogMsg("", 1));
     }
+
+    [Fact]
+    public void AnUnreadableLogFileStartsAnEmptyTable() {
+        string folder = NewFolder();
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(folder + "/t.bin", "not a log");
+        LogData log = new LogData(folder + "/t.bin");
+        log.AddLogMsg("1 12/14/26 10:00:00 <Pump> started");
+        Assert.Equal(1, log.GetNumberOfRecords(""));
+    }
+
+    [Fact]
+    public void TimesAreMonthFirstUnderADayFirstCulture() {
+        CultureInfo saved = Thread.CurrentThread.CurrentCulture;
+        try {
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("en-GB");
+            LogData log = new LogData(NewFolder() + "/t.xml");
+            log.AddLogMsg("1 12/14/26 10:00:00 <Pump> started");
+            LogData.LogMsg msg = new LogData.LogMsg(log.SnapShot()[0]);
+            Assert.Equal(new DateTime(2026, 12, 14, 10, 0, 0), msg._time);
+
+            MemoryStream stream = new MemoryStream();
+            new BinaryFormatter().Serialize(stream, msg);
+            stream.Position = 0;
+            Assert.Equal(msg._time, ((LogData.LogMsg)new BinaryFormatter().Deserialize(stream))._time);
+        }
+        finally {
+            Thread.CurrentThread.CurrentCulture = saved;
+        }
+    }
 }
 
+[Collection("current directory")]
 public class SyslogTests {
     static string NewFolder() { return Path.Combine(Path.GetTempPath(), "syslogtest_" + Guid.NewGuid().ToString("N")); }
 
@@ -104,6 +137,23 @@ public class SyslogTests {
         log.CreateNewLog(path, true).Write("appended");
         log.Dispose();
         Assert.Matches("^1 " + Stamp + " appended$", Lines(path)[4]);
+    }
+
+    [Fact]
+    public void ABareFileNameLogsInTheCurrentFolder() {
+        string folder = NewFolder();
+        Directory.CreateDirectory(folder);
+        string cwd = Environment.CurrentDirectory;
+        try {
+            Environment.CurrentDirectory = folder;
+            Syslog log = new Syslog("bare.log");
+            Assert.True(log.Write("here"));
+            log.Dispose();
+        }
+        finally {
+            Environment.CurrentDirectory = cwd;
+        }
+        Assert.Matches("^1 " + Stamp + " here$", Lines(Path.Combine(folder, "bare.log"))[0]);
     }
 
     [Fact]

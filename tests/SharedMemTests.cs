@@ -82,19 +82,20 @@ public class SharedMemTests {
     }
 
     [Fact]
-    public void ABlockOfNoSizeIsNotCreatedAndAReadOnlyAttacherReads() {
-        SharedMem none = new SharedMem(NewName(), 0, false);
-        Assert.False(none.Created);
-        none.Dispose();
-        none.Dispose();
+    public void ABlockOfNoSizeThrowsAndAReadOnlyAttacherReads() {
+        Assert.Throws<System.ComponentModel.Win32Exception>(() => new SharedMem(NewName(), 0, false));
 
         string name = NewName();
-        using (SharedMem w = new SharedMem(name, 8, false))
+        SharedMem w = new SharedMem(name, 8, false);
         using (SharedMem r = new SharedMem(name, 8, true)) {
             w.UnsafeWrite(0, 99);
             Assert.False(r.Created);
             Assert.Equal(99, r.UnsafeReadInt(0));
         }
+        Assert.Contains(name, System.IO.File.ReadAllText("/proc/self/maps"));
+        w.Dispose();
+        w.Dispose();
+        Assert.DoesNotContain(name, System.IO.File.ReadAllText("/proc/self/maps"));
     }
 }
 

@@ -28,6 +28,10 @@ public class ConfigValueTests {
         Assert.Equal(3, a.GetArray().Count);
         Assert.Equal(2.5, a.GetArray()[1].GetDouble());
         Assert.Equal("arr = [1, 2.5, \"a\"];", a.ToString());
+
+        ConfigValue n = ConfigValue.NewFromAssignment("n = [1, [2, \"a,b\"]];");
+        Assert.Equal("a,b", n.GetArray()[1].GetArray()[1].GetString());
+        Assert.Equal("n = [1, [2, \"a,b\"]];", n.ToString());
     }
 
     [Fact]
@@ -198,7 +202,8 @@ public class BitRoutinesTests {
 
         b = new byte[] { 9, 9, 9 };
         BitRoutines.Copy(b, 0, (byte)7);
-        Assert.Equal(new byte[] { 7, 0, 9 }, b);
+        BitRoutines.Copy(b, 2, (byte)8);
+        Assert.Equal(new byte[] { 7, 9, 8 }, b);
     }
 }
 
