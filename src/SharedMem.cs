@@ -76,7 +76,7 @@ namespace Qualevex.Utilities
             /// </summary>
             Read = 0x0004,
             Write = 0x0002,
-            ReadWrite = 0x0004 | 0x0002,
+            ReadWrite = Read | Write,
         }
 
         /// <summary>
@@ -141,7 +141,7 @@ namespace Qualevex.Utilities
 
             // The protection applies only when this process creates the mapping. An attacher gets
             // the access chosen in OpenFileMapping below.
-            FileProtection prot = (SharedMem.FileProtection)( (uint)(ro?FileProtection.ReadOnly:FileProtection.ReadWrite) );
+            FileProtection prot = ro?FileProtection.ReadOnly:FileProtection.ReadWrite;
             prot |= SharedMem.FileProtection.SecCommit;
             prot |= SharedMem.FileProtection.SecNoCache;
 
@@ -157,7 +157,7 @@ namespace Qualevex.Utilities
             _memhandle = SharedMem.OpenFileMapping(ro?FileRights.Read:FileRights.Write ,
                 false, _name);
 
-            if (_memhandle == new System.IntPtr(0))
+            if (_memhandle == IntPtr.Zero)
             {
                 // A handle of -1 backs the mapping with the system paging file instead of a disk
                 // file. The size is used only here, so the creator fixes the mapping's size for
@@ -171,22 +171,21 @@ namespace Qualevex.Utilities
 
                 _created = true;
 
-                if (_memhandle == new System.IntPtr(0))
+                if (_memhandle == IntPtr.Zero)
                 {
-                    int errorcode = GetLastError();
                     // When creation fails, _created stays false and _sharedmemory stays zero, so
                     // the check below throws.
                     _created = false;
                 }
             }
 
-            if (_memhandle != new System.IntPtr(0))
+            if (_memhandle != IntPtr.Zero)
             {
                 // map it into our memory
                 _sharedmemory = SharedMem.MapViewOfFile(_memhandle, ro ? FileRights.Read : FileRights.Write , 0, 0, 0);
             }
 
-            if (_sharedmemory == new System.IntPtr(0))
+            if (_sharedmemory == IntPtr.Zero)
             {
                 // Creating or mapping failed: what was opened is released and the error thrown.
                 int errorcode = GetLastError();
@@ -238,7 +237,7 @@ namespace Qualevex.Utilities
             // The Unsafe methods take no lock and check no bounds. pos is a byte offset from the
             // start, and pos plus the byte count must not exceed Size. Callers hold _memory_mutex
             // when a value must not be seen half written.
-            Marshal.Copy(new IntPtr(((IntPtr)_sharedmemory).ToInt64() + pos), data, 0, num);
+            Marshal.Copy(new IntPtr(_sharedmemory.ToInt64() + pos), data, 0, num);
         }
 
         /// <summary>
@@ -246,7 +245,7 @@ namespace Qualevex.Utilities
         /// </summary>
         public void UnsafeRead(int pos, byte[] data, int dataOffset, int num)
         {
-            Marshal.Copy(new IntPtr(((IntPtr)_sharedmemory).ToInt64() + pos), data, dataOffset, num);
+            Marshal.Copy(new IntPtr(_sharedmemory.ToInt64() + pos), data, dataOffset, num);
         }
 
         /// <summary>
@@ -284,7 +283,7 @@ namespace Qualevex.Utilities
             _memory_mutex.WaitOne();
             try
             {
-                Marshal.Copy(data, 0, new IntPtr(((IntPtr)_sharedmemory).ToInt64() + pos), num);
+                Marshal.Copy(data, 0, new IntPtr(_sharedmemory.ToInt64() + pos), num);
             }
             finally
             {
@@ -302,7 +301,7 @@ namespace Qualevex.Utilities
 
             try
             {
-                Marshal.Copy(data, dataOffset, new IntPtr(((IntPtr)_sharedmemory).ToInt64() + pos), num);
+                Marshal.Copy(data, dataOffset, new IntPtr(_sharedmemory.ToInt64() + pos), num);
             }
             finally
             {
@@ -315,8 +314,7 @@ namespace Qualevex.Utilities
         /// </summary>
         public byte UnsafeReadByte(int pos)
         {
-            byte data = Marshal.ReadByte(new System.IntPtr( ((System.IntPtr)_sharedmemory).ToInt64() + pos));     
-            return data;
+            return Marshal.ReadByte(new System.IntPtr(_sharedmemory.ToInt64() + pos));
         }
 
         /// <summary>
@@ -325,8 +323,7 @@ namespace Qualevex.Utilities
         /// </summary>
         public ushort UnsafeReadUShort(int pos)
         {
-            ushort data = (ushort)Marshal.ReadInt16(new System.IntPtr(((System.IntPtr)_sharedmemory).ToInt64() + pos));
-            return data;
+            return (ushort)Marshal.ReadInt16(new System.IntPtr(_sharedmemory.ToInt64() + pos));
         }
 
         /// <summary>
@@ -335,8 +332,7 @@ namespace Qualevex.Utilities
         /// </summary>
         public short UnsafeReadShort(int pos)
         {
-            short data = Marshal.ReadInt16(new System.IntPtr(((System.IntPtr)_sharedmemory).ToInt64() + pos));
-            return data;
+            return Marshal.ReadInt16(new System.IntPtr(_sharedmemory.ToInt64() + pos));
         }
 
         /// <summary>
@@ -345,8 +341,7 @@ namespace Qualevex.Utilities
         /// </summary>
         public uint UnsafeReadUInt(int pos)
         {
-            uint data = (uint)Marshal.ReadInt32(new System.IntPtr(((System.IntPtr)_sharedmemory).ToInt64() + pos));
-            return data;
+            return (uint)Marshal.ReadInt32(new System.IntPtr(_sharedmemory.ToInt64() + pos));
         }
 
         /// <summary>
@@ -355,8 +350,7 @@ namespace Qualevex.Utilities
         /// </summary>
         public int UnsafeReadInt(int pos)
         {
-            int data = Marshal.ReadInt32(new System.IntPtr(((System.IntPtr)_sharedmemory).ToInt64() + pos));
-            return data;
+            return Marshal.ReadInt32(new System.IntPtr(_sharedmemory.ToInt64() + pos));
         }
 
         /// <summary>
@@ -365,8 +359,7 @@ namespace Qualevex.Utilities
         /// </summary>
         public ulong UnsafeReadULong(int pos)
         {
-            ulong data = (ulong)Marshal.ReadInt64(new System.IntPtr(((System.IntPtr)_sharedmemory).ToInt64() + pos));
-            return data;
+            return (ulong)Marshal.ReadInt64(new System.IntPtr(_sharedmemory.ToInt64() + pos));
         }
 
         /// <summary>
@@ -375,8 +368,7 @@ namespace Qualevex.Utilities
         /// </summary>
         public long UnsafeReadLong(int pos)
         {
-            long data = Marshal.ReadInt64(new System.IntPtr(((System.IntPtr)_sharedmemory).ToInt64() + pos));
-            return data;
+            return Marshal.ReadInt64(new System.IntPtr(_sharedmemory.ToInt64() + pos));
         }
 
         /// <summary>
@@ -386,7 +378,7 @@ namespace Qualevex.Utilities
         public float UnsafeReadFloat(int pos)
         {
             byte[] data = new byte[4];
-            System.Runtime.InteropServices.Marshal.Copy(new System.IntPtr(((System.IntPtr)_sharedmemory).ToInt64() + pos),data,0,data.Length);
+            System.Runtime.InteropServices.Marshal.Copy(new System.IntPtr(_sharedmemory.ToInt64() + pos),data,0,data.Length);
             // BitConverter uses this machine's byte order, which matches UnsafeWrite(float).
             return BitConverter.ToSingle(data,0);
         }
@@ -398,7 +390,7 @@ namespace Qualevex.Utilities
         public double UnsafeReadDouble(int pos)
         {
             byte[] data = new byte[8];
-            System.Runtime.InteropServices.Marshal.Copy(new System.IntPtr(((System.IntPtr)_sharedmemory).ToInt64() + pos), data, 0, data.Length);
+            System.Runtime.InteropServices.Marshal.Copy(new System.IntPtr(_sharedmemory.ToInt64() + pos), data, 0, data.Length);
             return BitConverter.ToDouble(data, 0);
         }
 
@@ -452,7 +444,7 @@ namespace Qualevex.Utilities
         /// </summary>
         public void UnsafeWrite(int pos, byte[] data, int num)
         {
-            Marshal.Copy(data, 0, new IntPtr(((IntPtr)_sharedmemory).ToInt64() + pos), num);
+            Marshal.Copy(data, 0, new IntPtr(_sharedmemory.ToInt64() + pos), num);
         }
 
 
@@ -527,7 +519,7 @@ namespace Qualevex.Utilities
         /// </summary>
         public void UnsafeWrite(int pos, float v)
         {
-            System.Runtime.InteropServices.Marshal.Copy(BitConverter.GetBytes(v), 0, new IntPtr(((IntPtr)_sharedmemory).ToInt64() + pos), 4);
+            System.Runtime.InteropServices.Marshal.Copy(BitConverter.GetBytes(v), 0, new IntPtr(_sharedmemory.ToInt64() + pos), 4);
         }
 
         /// <summary>
@@ -536,7 +528,7 @@ namespace Qualevex.Utilities
         /// </summary>
         public void UnsafeWrite(int pos, double v)
         {
-            System.Runtime.InteropServices.Marshal.Copy(BitConverter.GetBytes(v), 0, new IntPtr(((IntPtr)_sharedmemory).ToInt64() + pos), 8);
+            System.Runtime.InteropServices.Marshal.Copy(BitConverter.GetBytes(v), 0, new IntPtr(_sharedmemory.ToInt64() + pos), 8);
         }
 
         /// <summary>
@@ -566,7 +558,7 @@ namespace Qualevex.Utilities
             }
             data[i] = 0;
                 
-            System.Runtime.InteropServices.Marshal.Copy(data,0, new IntPtr(((IntPtr)_sharedmemory).ToInt64() + pos), data.Length);
+            System.Runtime.InteropServices.Marshal.Copy(data,0, new IntPtr(_sharedmemory.ToInt64() + pos), data.Length);
         }
         /// <summary>
         /// Return size of shared memory buffer.
@@ -603,9 +595,9 @@ namespace Qualevex.Utilities
                 _memory_mutex.Close();
                 _memory_mutex = null;
                 UnmapViewOfFile(_sharedmemory);
-                _sharedmemory = new System.IntPtr(0);
+                _sharedmemory = IntPtr.Zero;
                 CloseHandle(_memhandle);
-                _memhandle = new System.IntPtr(0);
+                _memhandle = IntPtr.Zero;
             }
         }
     }
