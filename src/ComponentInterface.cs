@@ -181,11 +181,6 @@ namespace Qualevex.Utilities
                 _action_mutex = null;
             }
 
-            if (_action_done_signal != null)
-            {
-                _action_done_signal = null;
-            }
-
             if (_action_start_signal != null)
             {
                 _action_start_signal = null;

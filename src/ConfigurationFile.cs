@@ -294,7 +294,7 @@ namespace Qualevex.Utilities
 
         }
 
-        //// <summary>
+        /// <summary>
         /// Read a configuration value from the Configuration file as requested
         /// by the name.  Look in parent configuration file for this or parents parent
         /// if it is not defined in this configuration.
@@ -354,7 +354,7 @@ namespace Qualevex.Utilities
 
         }
 
-        //// <summary>
+        /// <summary>
         /// Read a configuration value from the Configuration file as requested
         /// by the name.  Look in parent configuration file for this or parents parent
         /// if it is not defined in this configuration.
@@ -783,7 +783,7 @@ namespace Qualevex.Utilities
                 // Any error while building or checking the path counts as not existing.
                 return System.IO.Directory.Exists(GetConfigDirPath(config_name));
             }
-            catch (Exception e)
+            catch
             {
                 return false;
             }
@@ -806,7 +806,7 @@ namespace Qualevex.Utilities
                 System.IO.Directory.Delete(GetConfigDirPath(config_name));
                 return true;
             }
-            catch (Exception e)
+            catch
             {
                 return false;
             }

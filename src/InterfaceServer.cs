@@ -34,12 +34,10 @@ namespace Qualevex.Utilities {
                     while (_cmdQ.Pop() != null) ;
                     _action_done_signal.Release();
                 }
-                catch (SemaphoreFullException ex) {
-                    string message = ex.Message;
+                catch (SemaphoreFullException) {
                     _initialized = true;
                 }
-                catch (Exception ex) {
-                    string message = ex.Message;
+                catch (Exception) {
                     _initialized = false;
                 }
             }

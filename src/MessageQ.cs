@@ -62,10 +62,10 @@ namespace Qualevex.Utilities
 
                 try
                 {
-                    UnsafeWrite(_headptr, (int)head);
-                    UnsafeWrite(_tailptr, (int)tail);
-                    UnsafeWrite(_sizeptr, (int)_memsize);
-                    UnsafeWrite(_messagesptr, (int)messages);
+                    UnsafeWrite(_headptr, head);
+                    UnsafeWrite(_tailptr, tail);
+                    UnsafeWrite(_sizeptr, _memsize);
+                    UnsafeWrite(_messagesptr, messages);
                 }
                 finally
                 {
@@ -104,7 +104,7 @@ namespace Qualevex.Utilities
                                       && tail >= _beginQdata && tail < _memsize;
 
                 // the size of our new message
-                int data_size = (((int)data[1]) << 8) + ((int)data[0]);
+                int data_size = (data[1] << 8) + data[0];
 
                 // Calculate our remaining free space
                 // if head and tail are the same, but we have
