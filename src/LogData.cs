@@ -7,8 +7,6 @@ using System.Text.RegularExpressions;
 using System.Xml;
 using System;
 
-using Qualevex.Utilities;
-
 namespace Qualevex.Utilities {
     /// <summary>
     /// Loads logs and/or creates a new log. Log tables are retrieved via the DataSet property.
@@ -78,11 +76,9 @@ namespace Qualevex.Utilities {
 
         public int GetNumberOfRecords(string date) {
             int ret = 0;
-            string path = _tableID;
-            ret = 0;
-            if (_logs.Tables.Contains(path)) {
+            if (_logs.Tables.Contains(_tableID)) {
                 // Counts rows in the single table; gives 0 when the table is absent.
-                ret = _logs.Tables[path].Rows.Count;
+                ret = _logs.Tables[_tableID].Rows.Count;
             }
 
             return ret;
@@ -132,9 +128,8 @@ namespace Qualevex.Utilities {
         public string GetLogMsg(string date, int num) {
             // A single space is returned when the table or the line is not found.
             string ret = " ";
-            string tableID = _tableID; ;
-            if (_logs.Tables.Contains(tableID)) {
-                DataRow[] msgs = _logs.Tables[tableID].Select("line = " + num.ToString());
+            if (_logs.Tables.Contains(_tableID)) {
+                DataRow[] msgs = _logs.Tables[_tableID].Select("line = " + num.ToString());
                 if (msgs.Length > 0) {
                     DataRow dr = msgs[0];
                     // Built as time, source, then ": " and the message body.
@@ -163,12 +158,11 @@ namespace Qualevex.Utilities {
         private DataRow ParseMsg(string msg) {
             DataRow row = null;
             try {
-                string tableID = _tableID;
                 // The number is bumped before parsing, and the fallback row reuses the bumped
                 // value, so each message takes exactly one new number.
-                _indexes[tableID]++;
-                row = _logs.Tables[tableID].NewRow();
-                row[0] = _indexes[tableID].ToString();
+                _indexes[_tableID]++;
+                row = _logs.Tables[_tableID].NewRow();
+                row[0] = _indexes[_tableID].ToString();
                 // Finds the first digits/digits/digits digits:digits:digits run, so a leading
                 // Syslog message number is skipped.
                 string regex = "(\\d+)/(\\d+)/(\\d+) (\\d+):(\\d+):(\\d+)";
@@ -201,10 +195,9 @@ namespace Qualevex.Utilities {
                 row[4] = body.TrimStart(' '); //set the msg
             }
             catch {
-                string tableID = _tableID;
-                row = _logs.Tables[tableID].NewRow();
+                row = _logs.Tables[_tableID].NewRow();
                 int line;
-                _indexes.TryGetValue(tableID, out line);
+                _indexes.TryGetValue(_tableID, out line);
                 row[0] = line; //keep the line number set
                 // The fallback keeps the current time and flags the row as an error; its source is
                 // left unset.
@@ -368,9 +361,8 @@ namespace Qualevex.Utilities {
             // Parsing, and the counter bump, happen even when the table is missing; the row is
             // then dropped.
             DataRow row = ParseMsg(val);
-            string key = _tableID;
-            if (_logs.Tables.Contains(key)) {
-                _logs.Tables[key].Rows.Add(row);
+            if (_logs.Tables.Contains(_tableID)) {
+                _logs.Tables[_tableID].Rows.Add(row);
                 // Raised once per added message, on the caller's thread.
                 OnNewLogMsgEvent();
             }

@@ -170,14 +170,14 @@ namespace Qualevex.Utilities {
                 }
 
                 //create a new log file in the local working directory
-                Syslog pNewLogFIle = CreateNewLog(bError ? strSourceFile : strMovedFilePath, true);
+                Syslog pNewLogFile = CreateNewLog(bError ? strSourceFile : strMovedFilePath, true);
 
                 if (bError) {
                     // A failed move is recorded in the reopened log as the text True.
                     Write(bError + "");
                 }
 
-                return pNewLogFIle; //just for compatibilty reasons
+                return pNewLogFile; //just for compatibilty reasons
             }
         }
 
